@@ -20,6 +20,89 @@ namespace FileToSQLServer
 {
   public partial class MainWindow : Window
   {
+    public Session ExecutingSession = new Session();
+    private bool IsExecuting { get; set; }
+    private ResourceDictionary PlayTab = new ResourceDictionary() { Source = new Uri("/FileToSQLServer;component/PlayButton.xaml", UriKind.Relative) };
+    private ResourceDictionary CheckMarkTab = new ResourceDictionary() { Source = new Uri("/FileToSQLServer;component/CheckMarkButton.xaml", UriKind.Relative) };
+    private ResourceDictionary ErrorCrossTab = new ResourceDictionary() { Source = new Uri("/FileToSQLServer;component/ErrorCrossButton.xaml", UriKind.Relative) };
+
+    //The worker threads read the options only from the session, never from the controls
+    private bool GetOptionForRecreateTableIfExistsFromExecutingSession => this.ExecutingSession.m_bRecreateTableIfExists;
+    private string GetOptionForSchemaTableNameFromExecutingSession => this.ExecutingSession.m_sSchemaTableName;
+    private string GetOptionForTableColumnWidthFromExecutingSession => this.ExecutingSession.m_sTableColumnWidth;
+    private int GetOptionForMaxSimultaneousConnectionsFromExecutingSession => int.Parse(this.ExecutingSession.m_sMaxSimultaneousConnections);
+
+    public MainWindow()
+    {
+      InitializeComponent();
+      this.playBtn.Style = this.PlayTab["PlayButton"] as Style;
+      this.ExecutingSession.thisPlayBtn = this.playBtn;
+      this.ExecutingSession.thisProgBar = this.progBar;
+      this.ExecutingSession.lblDataTransferStatus = this.lblDataTransferStatus;
+      this.ExecutingSession.lblDataTransferResult = this.lblDataTransferResult;
+      this.ExecutingSession.lblQueryStatusResult = this.lblQueryStatusResult;
+      this.ExecutingSession.txtQueryResult = this.txtQueryResult;
+      this.ExecutingSession.thisGrid7_2 = this.grid7_2;
+      this.ExecutingSession.thisGrid8_0 = this.grid8_0;
+      this.ExecutingSession.thisGrid11_0 = this.grid11_0;
+    }
+
+    private void thisPlayBtn_Click(object sender, RoutedEventArgs e)
+    {
+      this.ExecutingSession.m_sFilePath = this.txtFilePath.Text;
+      this.ExecutingSession.m_sSchemaTableName = this.txtSchemaTableName.Text;
+      this.ExecutingSession.m_bRecreateTableIfExists = this.chkRecreateTableIfExists.IsChecked == true;
+      this.ExecutingSession.m_sTableColumnWidth = this.txtTableColumnWidth.Text;
+      this.ExecutingSession.m_sMaxSimultaneousConnections = this.txtMaxSimultaneousConnections.Text;
+
+      SqlConnectionStringBuilder thisCnStrBuilder = new SqlConnectionStringBuilder();
+      thisCnStrBuilder.DataSource = this.txtServer.Text;
+      thisCnStrBuilder.InitialCatalog = this.txtDatabase.Text;
+      thisCnStrBuilder.IntegratedSecurity = this.txtUser.Text == "";
+      thisCnStrBuilder.UserID = this.txtUser.Text;
+      thisCnStrBuilder.Password = this.txtPassword.Password;
+      this.ExecutingSession.DBName = this.txtDatabase.Text;
+      this.ExecutingSession.thisDBTools = new DbTools();
+      this.ExecutingSession.thisDBTools.ConnectionStr = thisCnStrBuilder.ConnectionString;
+
+      //Swap Play for Stop; DataTransferWorker_DoWork swaps them back at its end
+      this.ExecutingSession.thisStopBtn = new Button();
+      this.ExecutingSession.thisStopBtn.Content = "Stop";
+      this.ExecutingSession.thisStopBtn.Width = 45;
+      this.ExecutingSession.thisStopBtn.Height = 45;
+      this.ExecutingSession.thisStopBtn.Click += new RoutedEventHandler(this.thisStopBtn_Click);
+      Grid.SetRow(this.ExecutingSession.thisStopBtn, 0);
+      Grid.SetColumn(this.ExecutingSession.thisStopBtn, 1);
+      this.ExecutingSession.thisGrid7_2.Children.Remove(this.ExecutingSession.thisPlayBtn);
+      this.ExecutingSession.thisGrid7_2.Children.Add(this.ExecutingSession.thisStopBtn);
+      this.ExecutingSession.lblDataTransferStatus.Visibility = System.Windows.Visibility.Visible;
+
+      BackgroundWorker dataTransferWorker = new BackgroundWorker();
+      dataTransferWorker.DoWork += DataTransferWorker_DoWork;
+      dataTransferWorker.RunWorkerAsync();
+    }
+
+    private void thisStopBtn_Click(object sender, RoutedEventArgs e)
+    {
+      this.ExecutingSession.m_abort = true;
+    }
+
+    //The file's first record gives the column headers, the others the rows
+    private Tuple<string[], List<string[]>> DataTransferWorker_GetFileData()
+    {
+      using (TextFieldParser parser = new TextFieldParser(this.ExecutingSession.m_sFilePath))
+      {
+        parser.SetDelimiters(",");
+        parser.HasFieldsEnclosedInQuotes = true;
+        string[] columnHeaders = parser.ReadFields();
+        List<string[]> rows = new List<string[]>();
+        while (!parser.EndOfData)
+        {
+          rows.Add(parser.ReadFields());
+        }
+        return Tuple.Create(columnHeaders, rows);
+      }
+    }
 
     private void DataTransferWorker_DoWork(object sender, DoWorkEventArgs e)
     {
