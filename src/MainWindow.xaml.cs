@@ -110,6 +110,7 @@ namespace FileToSQLServer
       try
       {
         IsExecuting = true;
+        ExecutingSession.thisDBTools.Connect();
 
         //Invoke this task inside a try catch. Then if the table exists amd the user has selected to delete and create a new one then drop the table
         string[] objectParts;
@@ -248,42 +249,6 @@ namespace FileToSQLServer
 
 
         ExecutingSession.eventHandler.WaitOne();
-
-        ExecutingSession.thisProgBar.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
-        {
-          ExecutingSession.thisProgBar.IsIndeterminate = true;
-          ExecutingSession.thisProgBar.Visibility = System.Windows.Visibility.Hidden;
-
-
-        }));
-
-
-        //Allow changing execution method now, since the execution has been completed
-        ExecutingSession.lblDataTransferStatus.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
-        {
-          ExecutingSession.lblDataTransferStatus.Visibility = System.Windows.Visibility.Hidden;
-
-        }));
-
-        ExecutingSession.thisGrid7_2.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
-        {
-          ExecutingSession.thisGrid7_2.Children.Remove(ExecutingSession.thisStopBtn);
-
-          Style thisPlayBtnStyle = this.PlayTab["PlayButton"] as Style;
-
-          ExecutingSession.thisPlayBtn = new PlayButton();
-          ExecutingSession.thisPlayBtn.HorizontalAlignment = HorizontalAlignment.Center;
-          ExecutingSession.thisPlayBtn.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-          ExecutingSession.thisPlayBtn.Style = thisPlayBtnStyle;
-          ExecutingSession.thisPlayBtn.Width = 45;
-          ExecutingSession.thisPlayBtn.Height = 45;
-          ExecutingSession.thisPlayBtn.IsEnabled = true;
-          ExecutingSession.thisPlayBtn.Click += new RoutedEventHandler(this.thisPlayBtn_Click);
-
-          Grid.SetRow(this.ExecutingSession.thisPlayBtn, 0);
-          Grid.SetColumn(this.ExecutingSession.thisPlayBtn, 1);
-          ExecutingSession.thisGrid7_2.Children.Add(ExecutingSession.thisPlayBtn);
-        }));
 
         if (!ExecutingSession.m_abort)
         {
@@ -454,6 +419,46 @@ namespace FileToSQLServer
       }
       finally
       {
+        ExecutingSession.thisProgBar.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+        {
+          ExecutingSession.thisProgBar.IsIndeterminate = true;
+          ExecutingSession.thisProgBar.Visibility = System.Windows.Visibility.Hidden;
+
+
+        }));
+
+
+        //Allow changing execution method now, since the execution has been completed
+        ExecutingSession.lblDataTransferStatus.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+        {
+          ExecutingSession.lblDataTransferStatus.Visibility = System.Windows.Visibility.Hidden;
+
+        }));
+
+        ExecutingSession.thisGrid7_2.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+        {
+          ExecutingSession.thisGrid7_2.Children.Remove(ExecutingSession.thisStopBtn);
+
+          Style thisPlayBtnStyle = this.PlayTab["PlayButton"] as Style;
+
+          ExecutingSession.thisPlayBtn = new PlayButton();
+          ExecutingSession.thisPlayBtn.HorizontalAlignment = HorizontalAlignment.Center;
+          ExecutingSession.thisPlayBtn.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+          ExecutingSession.thisPlayBtn.Style = thisPlayBtnStyle;
+          ExecutingSession.thisPlayBtn.Width = 45;
+          ExecutingSession.thisPlayBtn.Height = 45;
+          ExecutingSession.thisPlayBtn.IsEnabled = true;
+          ExecutingSession.thisPlayBtn.Click += new RoutedEventHandler(this.thisPlayBtn_Click);
+
+          Grid.SetRow(this.ExecutingSession.thisPlayBtn, 0);
+          Grid.SetColumn(this.ExecutingSession.thisPlayBtn, 1);
+          ExecutingSession.thisGrid7_2.Children.Add(ExecutingSession.thisPlayBtn);
+        }));
+
+        if (ExecutingSession.thisDBTools.IsConnected)
+        {
+          ExecutingSession.thisDBTools.CloseConnection();
+        }
         IsExecuting = false;
       }
 
@@ -502,8 +507,10 @@ namespace FileToSQLServer
 
         }));
 
+        Thread.Sleep(200);
+        IsIntermediate = ExecutingSession.m_NoOfThreadsNotYetCompleted > 0;
 
-      } while (!IsIntermediate);
+      } while (IsIntermediate);
 
 
     }
