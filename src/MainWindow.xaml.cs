@@ -199,6 +199,7 @@ namespace FileToSQLServer
         int nMod;
         ExecutingSession.m_NoOfThreadsNotYetCompleted = m_nThreadCntAux;
         ExecutingSession.m_NoOfRecordsAdded = 0;
+        ExecutingSession.m_sThreadError = null;
         ExecutingSession.m_NoTotalRecordsToBeAdded = rows.Count;
         nPerThread = (int)Math.Floor((float)rows.Count / (float)m_nThreadCntAux);
         nMod = (int)((float)rows.Count % (float)m_nThreadCntAux);
@@ -249,6 +250,10 @@ namespace FileToSQLServer
 
 
         ExecutingSession.eventHandler.WaitOne();
+        if (ExecutingSession.m_sThreadError != null)
+        {
+          throw new Exception(ExecutingSession.m_sThreadError);
+        }
 
         if (!ExecutingSession.m_abort)
         {
@@ -501,7 +506,7 @@ namespace FileToSQLServer
 
         ExecutingSession.thisProgBar.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
         {
-          int barValue = (100 * ExecutingSession.m_NoOfRecordsAdded) / ExecutingSession.m_NoTotalRecordsToBeAdded;
+          int barValue = ExecutingSession.m_NoTotalRecordsToBeAdded == 0 ? 100 : (100 * ExecutingSession.m_NoOfRecordsAdded) / ExecutingSession.m_NoTotalRecordsToBeAdded;
           ExecutingSession.thisProgBar.Value = barValue;
 
 
@@ -610,9 +615,9 @@ namespace FileToSQLServer
 
 
       }
-      catch
+      catch (Exception ex)
       {
-
+        ExecutingSession.m_sThreadError = ex.Message;
       }
       finally
       {
@@ -655,10 +660,11 @@ namespace FileToSQLServer
         objDb.ExecuteSQL(sLogdata, 4000);
 
       }
-      catch
+      catch (Exception ex)
       {
-
-
+        //The row is not counted as added, and DataTransferWorker_DoWork reports the error at the end
+        ExecutingSession.m_sThreadError = ex.Message;
+        throw;
       }
 
     }

@@ -20,6 +20,7 @@ namespace FileToSQLServer
     public int m_NoOfRecordsAdded;
     public int m_NoTotalRecordsToBeAdded;
     public volatile bool m_abort;
+    public string m_sThreadError;
     public AutoResetEvent eventHandler = new AutoResetEvent(false);
     public BackgroundWorker ProgressBarUpdaterWorker;
 
