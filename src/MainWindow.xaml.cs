@@ -529,14 +529,12 @@ namespace FileToSQLServer
       for (int n = 0; n < m_nThreadCntAux; n++)
         arrThreadCntMn.Add(n < nMod ? 1 : 0);
 
-      int m_sCoppyList = 0;
       int lastCount = 0;
 
       //Delegate the data
       try
       {
 
-        m_sCoppyList = preProcessedResultSet.Length;
         multiDimListArr = new List<string[]>[m_nThreadCntAux];
 
         for (int itr = 0; itr < m_nThreadCntAux; itr++)
