@@ -201,8 +201,8 @@ namespace FileToSQLServer
         ExecutingSession.m_NoOfRecordsAdded = 0;
         ExecutingSession.m_sThreadError = null;
         ExecutingSession.m_NoTotalRecordsToBeAdded = rows.Count;
-        nPerThread = (int)Math.Floor((float)rows.Count / (float)m_nThreadCntAux);
-        nMod = (int)((float)rows.Count % (float)m_nThreadCntAux);
+        nPerThread = (int)Math.Floor((float)rows.Count / m_nThreadCntAux);
+        nMod = (int)((float)rows.Count % m_nThreadCntAux);
 
 
         //Deal the records and appropriate for each thread
