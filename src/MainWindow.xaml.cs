@@ -42,9 +42,9 @@ namespace FileToSQLServer
       this.ExecutingSession.lblDataTransferResult = this.lblDataTransferResult;
       this.ExecutingSession.lblQueryStatusResult = this.lblQueryStatusResult;
       this.ExecutingSession.txtQueryResult = this.txtQueryResult;
-      this.ExecutingSession.thisGrid7_2 = this.grid7_2;
-      this.ExecutingSession.thisGrid8_0 = this.grid8_0;
-      this.ExecutingSession.thisGrid11_0 = this.grid11_0;
+      this.ExecutingSession.thisPlayStopGrid = this.playStopGrid;
+      this.ExecutingSession.thisTransferGrid = this.transferGrid;
+      this.ExecutingSession.thisQueryGrid = this.queryGrid;
     }
 
     private void thisPlayBtn_Click(object sender, RoutedEventArgs e)
@@ -73,8 +73,8 @@ namespace FileToSQLServer
       this.ExecutingSession.thisStopBtn.Click += new RoutedEventHandler(this.thisStopBtn_Click);
       Grid.SetRow(this.ExecutingSession.thisStopBtn, 0);
       Grid.SetColumn(this.ExecutingSession.thisStopBtn, 1);
-      this.ExecutingSession.thisGrid7_2.Children.Remove(this.ExecutingSession.thisPlayBtn);
-      this.ExecutingSession.thisGrid7_2.Children.Add(this.ExecutingSession.thisStopBtn);
+      this.ExecutingSession.thisPlayStopGrid.Children.Remove(this.ExecutingSession.thisPlayBtn);
+      this.ExecutingSession.thisPlayStopGrid.Children.Add(this.ExecutingSession.thisStopBtn);
       this.ExecutingSession.lblDataTransferStatus.Visibility = System.Windows.Visibility.Visible;
 
       BackgroundWorker dataTransferWorker = new BackgroundWorker();
@@ -283,9 +283,9 @@ namespace FileToSQLServer
 
           if (ExecutingSession.thisCMB15 == null)
           {
-            ExecutingSession.thisGrid11_0.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            ExecutingSession.thisQueryGrid.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
-              ExecutingSession.thisGrid11_0.Children.Remove(ExecutingSession.thisCMB14);
+              ExecutingSession.thisQueryGrid.Children.Remove(ExecutingSession.thisCMB14);
 
               Style thisCMBtnStyle = this.CheckMarkTab["CheckMarkButton"] as Style;
               ExecutingSession.thisCMB15 = new CheckMarkButton();
@@ -299,7 +299,7 @@ namespace FileToSQLServer
 
               Grid.SetRow(ExecutingSession.thisCMB15, 0);
               Grid.SetColumn(ExecutingSession.thisCMB15, 2);
-              ExecutingSession.thisGrid11_0.Children.Add(ExecutingSession.thisCMB15);
+              ExecutingSession.thisQueryGrid.Children.Add(ExecutingSession.thisCMB15);
 
               ExecutingSession.thisCMB14 = null;
 
@@ -308,9 +308,9 @@ namespace FileToSQLServer
 
           if (ExecutingSession.thisCMB13 == null)
           {
-            ExecutingSession.thisGrid8_0.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            ExecutingSession.thisTransferGrid.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
-              ExecutingSession.thisGrid8_0.Children.Remove(ExecutingSession.thisCMB12);
+              ExecutingSession.thisTransferGrid.Children.Remove(ExecutingSession.thisCMB12);
 
               Style thisCMBtnStyle = this.CheckMarkTab["CheckMarkButton"] as Style;
               ExecutingSession.thisCMB13 = new CheckMarkButton();
@@ -324,7 +324,7 @@ namespace FileToSQLServer
 
               Grid.SetRow(ExecutingSession.thisCMB13, 1);
               Grid.SetColumn(ExecutingSession.thisCMB13, 2);
-              ExecutingSession.thisGrid8_0.Children.Add(ExecutingSession.thisCMB13);
+              ExecutingSession.thisTransferGrid.Children.Add(ExecutingSession.thisCMB13);
 
               ExecutingSession.thisCMB12 = null;
 
@@ -352,9 +352,9 @@ namespace FileToSQLServer
 
           if (ExecutingSession.thisCMB14 == null)
           {
-            ExecutingSession.thisGrid11_0.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            ExecutingSession.thisQueryGrid.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
-              ExecutingSession.thisGrid11_0.Children.Remove(ExecutingSession.thisCMB15);
+              ExecutingSession.thisQueryGrid.Children.Remove(ExecutingSession.thisCMB15);
 
               Style thisCMBtnStyle = this.ErrorCrossTab["ErrorCrossButton"] as Style;
               ExecutingSession.thisCMB14 = new ErrorCrossButton();
@@ -368,7 +368,7 @@ namespace FileToSQLServer
 
               Grid.SetRow(ExecutingSession.thisCMB14, 0);
               Grid.SetColumn(ExecutingSession.thisCMB14, 2);
-              ExecutingSession.thisGrid11_0.Children.Add(ExecutingSession.thisCMB14);
+              ExecutingSession.thisQueryGrid.Children.Add(ExecutingSession.thisCMB14);
 
               ExecutingSession.thisCMB15 = null;
 
@@ -383,9 +383,9 @@ namespace FileToSQLServer
 
           if (ExecutingSession.thisCMB12 == null)
           {
-            ExecutingSession.thisGrid8_0.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            ExecutingSession.thisTransferGrid.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
-              ExecutingSession.thisGrid8_0.Children.Remove(ExecutingSession.thisCMB13);
+              ExecutingSession.thisTransferGrid.Children.Remove(ExecutingSession.thisCMB13);
 
               Style thisCMBtnStyle = this.ErrorCrossTab["ErrorCrossButton"] as Style;
               ExecutingSession.thisCMB12 = new ErrorCrossButton();
@@ -399,7 +399,7 @@ namespace FileToSQLServer
 
               Grid.SetRow(ExecutingSession.thisCMB12, 1);
               Grid.SetColumn(ExecutingSession.thisCMB12, 2);
-              ExecutingSession.thisGrid8_0.Children.Add(ExecutingSession.thisCMB12);
+              ExecutingSession.thisTransferGrid.Children.Add(ExecutingSession.thisCMB12);
 
               ExecutingSession.thisCMB13 = null;
 
@@ -440,9 +440,9 @@ namespace FileToSQLServer
 
         }));
 
-        ExecutingSession.thisGrid7_2.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+        ExecutingSession.thisPlayStopGrid.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
         {
-          ExecutingSession.thisGrid7_2.Children.Remove(ExecutingSession.thisStopBtn);
+          ExecutingSession.thisPlayStopGrid.Children.Remove(ExecutingSession.thisStopBtn);
 
           Style thisPlayBtnStyle = this.PlayTab["PlayButton"] as Style;
 
@@ -457,7 +457,7 @@ namespace FileToSQLServer
 
           Grid.SetRow(this.ExecutingSession.thisPlayBtn, 0);
           Grid.SetColumn(this.ExecutingSession.thisPlayBtn, 1);
-          ExecutingSession.thisGrid7_2.Children.Add(ExecutingSession.thisPlayBtn);
+          ExecutingSession.thisPlayStopGrid.Children.Add(ExecutingSession.thisPlayBtn);
         }));
 
         if (ExecutingSession.thisDBTools.IsConnected)

@@ -29,9 +29,9 @@ namespace FileToSQLServer
     public Label lblDataTransferResult;
     public Label lblQueryStatusResult;
     public TextBox txtQueryResult;
-    public Grid thisGrid7_2;
-    public Grid thisGrid8_0;
-    public Grid thisGrid11_0;
+    public Grid thisPlayStopGrid;
+    public Grid thisTransferGrid;
+    public Grid thisQueryGrid;
     public PlayButton thisPlayBtn;
     public Button thisStopBtn;
     public ErrorCrossButton thisCMB12;
