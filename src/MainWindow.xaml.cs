@@ -524,10 +524,10 @@ namespace FileToSQLServer
     {
       List<string[]>[] multiDimListArr = null;
 
-      List<int> arrThreadCntMn = new List<int>();
+      List<int> extraRecordPerThread = new List<int>();
 
       for (int n = 0; n < m_nThreadCntAux; n++)
-        arrThreadCntMn.Add(n < nMod ? 1 : 0);
+        extraRecordPerThread.Add(n < nMod ? 1 : 0);
 
       int lastCount = 0;
 
@@ -541,7 +541,7 @@ namespace FileToSQLServer
         {
 
           List<string[]> itrList = new List<string[]>();
-          for (int nState = 0; nState < nPerThread + arrThreadCntMn[itr]; nState++)
+          for (int nState = 0; nState < nPerThread + extraRecordPerThread[itr]; nState++)
           {
 
             itrList.Add(preProcessedResultSet[lastCount]);
