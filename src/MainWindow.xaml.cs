@@ -472,7 +472,7 @@ namespace FileToSQLServer
 
     private void ProgressBarUpdaterWorker_DoWork(object sender, DoWorkEventArgs e)
     {
-      bool IsIntermediate = true;
+      bool IsTransferring = true;
 
       do
       {
@@ -513,9 +513,9 @@ namespace FileToSQLServer
         }));
 
         Thread.Sleep(200);
-        IsIntermediate = ExecutingSession.m_NoOfThreadsNotYetCompleted > 0;
+        IsTransferring = ExecutingSession.m_NoOfThreadsNotYetCompleted > 0;
 
-      } while (IsIntermediate);
+      } while (IsTransferring);
 
 
     }
